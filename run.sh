@@ -14,7 +14,7 @@ case "${1:-}" in
   test)
     dotnet test tests/Telsanex.Tests ;;
   start)
-    dotnet build src -c Release -v quiet
+    dotnet build src -c Release --nologo -v quiet -clp:ErrorsOnly
     [ -f sage100.db ] || sqlite3 sage100.db < stubs/sage100.sql
     ODBCINI="$PWD/stubs/odbc.ini" exec mono src/bin/Release/net48/Telsanex.exe "${@:2}" ;;
   *)

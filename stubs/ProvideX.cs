@@ -262,8 +262,8 @@ namespace Sage100StandIn
         internal void Store(OdbcConnection conn, Dictionary<string, object> headerKeys)
         {
             var lineKeys = headerKeys.Where(k => columns.ContainsKey(k.Key)).ToList();
-            string where = lineKeys.Count == 0 ? "" : " WHERE " + string.Join(" AND ", lineKeys.Select(k => k.Key + " = ?"));
-            int lineNo = Convert.ToInt32(Scalar(conn, "SELECT COUNT(*) FROM " + table + where, lineKeys.Select(k => k.Value)));
+            string where = string.Join(" AND ", lineKeys.Select(k => k.Key + " = ?"));
+            int lineNo = Convert.ToInt32(Scalar(conn, "SELECT COUNT(*) FROM " + table + " WHERE " + where, lineKeys.Select(k => k.Value)));
             foreach (var line in written)
             {
                 foreach (var key in lineKeys)
