@@ -32,9 +32,12 @@ namespace Telsanex
             }
 
             // Validate the token if it's in the authenticate token collection
-            if (!authTokens.Contains(authToken))
+            lock (authTokens)
             {
-                throw new WebFaultException(HttpStatusCode.Unauthorized);
+                if (!authTokens.Contains(authToken))
+                {
+                    throw new WebFaultException(HttpStatusCode.Unauthorized);
+                }
             }
         }
 
@@ -61,7 +64,10 @@ namespace Telsanex
                 {
                     string guid = Guid.NewGuid().ToString();
                     result["authToken"] = guid;
-                    authTokens.Add(guid);
+                    lock (authTokens)
+                    {
+                        authTokens.Add(guid);
+                    }
                 }
                 result["success"] = ok;
                 return new MemoryStream(Encoding.UTF8.GetBytes(result.ToString()));
@@ -264,9 +270,18 @@ namespace Telsanex
                             {
                                 validateZipCode(SageZip, SageCountry, SageCity, SageState);
                             }
-                            reval = (int)customer.InvokeMethod("nSetValue", "ZipCode$", SageZip); 
-                            reval = (int)customer.InvokeMethod("nSetValue", "City$", SageCity);
-                            reval = (int)customer.InvokeMethod("nSetValue", "State$", SageState);
+                            if (dt.Columns.Contains("ZipCode$"))
+                            {
+                                reval = (int)customer.InvokeMethod("nSetValue", "ZipCode$", SageZip); 
+                            }
+                            if (dt.Columns.Contains("City$"))
+                            {
+                                reval = (int)customer.InvokeMethod("nSetValue", "City$", SageCity);
+                            }
+                            if (dt.Columns.Contains("State$"))
+                            {
+                                reval = (int)customer.InvokeMethod("nSetValue", "State$", SageState);
+                            }
                             
 
 
@@ -494,6 +509,10 @@ namespace Telsanex
                             }
 
                             reval = (int)contact.InvokeMethod("nWrite");
+                            if (reval != 1)
+                            {
+                                throw new Exception("Error adding contact " + ARCustomerNo + "-" + ARContact + "  " + session.GetProperty("sLastErrorMsg")?.ToString() + " - " + contact.GetProperty("sLastErrorMsg")?.ToString());
+                            }
                         }
 
 
@@ -797,6 +816,7 @@ namespace Telsanex
 
         public Stream GetItemSchema()
         {
+            validateAuth();
             var result = new JObject();
 
 
@@ -816,6 +836,7 @@ namespace Telsanex
 
         public Stream GetItems(string filter)
         {
+            validateAuth();
             var result = new JObject();
 
             string whereclause = filter.Replace("$", "");
@@ -1045,6 +1066,7 @@ namespace Telsanex
 
         public Stream GetOrders(string filter)
         {
+            validateAuth();
             var result = new JObject();
 
             string whereclause = filter.Replace("$", "");
@@ -1094,6 +1116,7 @@ namespace Telsanex
 
         public Stream GetOrderDetails(string filter)
         {
+            validateAuth();
             var result = new JObject();
             var regex = new Regex("");
             int count = 0;
@@ -1162,6 +1185,8 @@ namespace Telsanex
 
         public Stream CreateQuote(Stream content)
         {
+            validateAuth();
+
             string extraerrorhandling = Properties.Settings.Default.ExtraErrorHandling;
 
             string reqString = new StreamReader(content).ReadToEnd();
@@ -1411,7 +1436,7 @@ namespace Telsanex
                             foreach (DataColumn combo in dt.Columns)
                             {
                                 columnName = combo.ColumnName;
-                                if ( columnName != "SalesOrderNo$" && columnName != "ARDivisionNo$" && columnName != "CustomerNo$" && columnName != "CustomerPONo$" && columnName != "OrderType$" && columnName != "TaxSchedule$")
+                                if ( columnName != "SalesOrderNo$" && columnName != "ARDivisionNo$" && columnName != "CustomerNo$" && columnName != "CustomerPONo$" && columnName != "OrderType$" && columnName != "TaxSchedule$" && dt.Rows[i][columnName] != DBNull.Value)
                                 {
                                     cellValue = dt.Rows[i][columnName].ToString();
                                     if (Information.IsNumeric(cellValue) && !columnName.Contains("Date") && !columnName.Contains("No") && !columnName.Contains("Code") && !columnName.StartsWith("UDF"))
@@ -1455,13 +1480,13 @@ namespace Telsanex
                                                     sError = "";
                                                 }
 
-                                                sBusError = soLines.GetProperty("sLastErrorMsg").ToString();
+                                                sBusError = soBus.GetProperty("sLastErrorMsg").ToString();
                                                 if (sBusError.IndexOf("Options") != -1 || sBusError.IndexOf("Module") != -1 || sBusError.IndexOf("is not numeric") != -1)
                                                 {
                                                     sBusError = "";
                                                 }
 
-                                                if (sError.IndexOf("Options") == 0)
+                                                if (sError != "" || sBusError != "")
                                                 {
                                                     throw new Exception("Error setting field " + SalesOrderNo + "  " + columnName + "  " + sError + " - " + sBusError); // throw this to our web api http response object.
                                                 }
@@ -1490,7 +1515,10 @@ namespace Telsanex
                                                     sBusError = "";
                                                 }
 
-                                                throw new Exception("Error setting field " + SalesOrderNo + "  " + columnName + "  " + sError + " - " + sBusError); // throw this to our web api http response object.
+                                                if (sError != "" || sBusError != "")
+                                                {
+                                                    throw new Exception("Error setting field " + SalesOrderNo + "  " + columnName + "  " + sError + " - " + sBusError); // throw this to our web api http response object.
+                                                }
                                             }
                                         }
                                         else
@@ -1512,13 +1540,16 @@ namespace Telsanex
                                                     sError = "";
                                                 }
 
-                                                sBusError = soLines.GetProperty("sLastErrorMsg").ToString();
+                                                sBusError = soBus.GetProperty("sLastErrorMsg").ToString();
                                                 if (sBusError.IndexOf("Options") != -1 || sBusError.IndexOf("Module") != -1 || sBusError.IndexOf("is not numeric") != -1)
                                                 {
                                                     sBusError = "";
                                                 }
 
-                                                throw new Exception("Error setting field " + SalesOrderNo + "  " + columnName + "  " + sError + " - " + sBusError); // throw this to our web api http response object.
+                                                if (sError != "" || sBusError != "")
+                                                {
+                                                    throw new Exception("Error setting field " + SalesOrderNo + "  " + columnName + "  " + sError + " - " + sBusError); // throw this to our web api http response object.
+                                                }
                                             }
                                         }
                                     }
@@ -1859,6 +1890,8 @@ namespace Telsanex
         //SO_ShipToAddress
         public Stream CreateShipTo(Stream content)
         {
+            validateAuth();
+
             var result = new JObject();
 
             try
@@ -1990,9 +2023,18 @@ namespace Telsanex
                             {
                                 validateZipCode(SageZip, SageCountry, SageCity, SageState);
                             }
-                            reval = (int)shipTo.InvokeMethod("nSetValue", "ShipToZipCode$", SageZip);
-                            reval = (int)shipTo.InvokeMethod("nSetValue", "ShipToCity$", SageCity);
-                            reval = (int)shipTo.InvokeMethod("nSetValue", "ShipToState$", SageState);
+                            if (dt.Columns.Contains("ShipToZipCode$"))
+                            {
+                                reval = (int)shipTo.InvokeMethod("nSetValue", "ShipToZipCode$", SageZip);
+                            }
+                            if (dt.Columns.Contains("ShipToCity$"))
+                            {
+                                reval = (int)shipTo.InvokeMethod("nSetValue", "ShipToCity$", SageCity);
+                            }
+                            if (dt.Columns.Contains("ShipToState$"))
+                            {
+                                reval = (int)shipTo.InvokeMethod("nSetValue", "ShipToState$", SageState);
+                            }
 
                             reval = (int)shipTo.InvokeMethod("nWrite");
                             if (extraerrorhandling == "Y" && reval == 0)
@@ -2485,7 +2527,7 @@ namespace Telsanex
                             foreach (DataColumn combo in dt.Columns)
                             {
                                 columnName = combo.ColumnName;
-                                if (columnName != "Document$" && columnName != "ARDivisionNo$" && columnName != "CustomerNo$")
+                                if (columnName != "Document$" && columnName != "ARDivisionNo$" && columnName != "CustomerNo$" && dt.Rows[i][columnName] != DBNull.Value)
                                 {
                                     cellValue = dt.Rows[i][columnName].ToString();
                                     if (Information.IsNumeric(cellValue) && !columnName.Contains("Date") && !columnName.Contains("No") && !columnName.Contains("Code"))
@@ -2529,7 +2571,7 @@ namespace Telsanex
                                                     sError = "";
                                                 }
 
-                                                sBusError = customerLines.GetProperty("sLastErrorMsg").ToString();
+                                                sBusError = customerBus.GetProperty("sLastErrorMsg").ToString();
                                                 if (sBusError.IndexOf("Options") != -1 || sBusError.IndexOf("Module") != -1 || sBusError.IndexOf("is not numeric") != -1)
                                                 {
                                                     sBusError = "";
@@ -2582,7 +2624,7 @@ namespace Telsanex
                                                     sError = "";
                                                 }
 
-                                                sBusError = customerLines.GetProperty("sLastErrorMsg").ToString();
+                                                sBusError = customerBus.GetProperty("sLastErrorMsg").ToString();
                                                 if (sBusError.IndexOf("Options") != -1 || sBusError.IndexOf("Module") != -1 || sBusError.IndexOf("is not numeric") != -1)
                                                 {
                                                     sBusError = "";
@@ -2601,7 +2643,7 @@ namespace Telsanex
 
                             reval = (int)customerLines.InvokeMethod("nWrite");
                             // if Extra Error Handling on, Check Last Error Message from sage business rule
-                            if (extraerrorhandling == "Y" && reval == 0 && sError.IndexOf("Options") == 0)
+                            if (extraerrorhandling == "Y" && reval == 0)
                             {
                                 throw new Exception("Error writing line for CustomerDocument " + ARCustomerNo + "-" + ARDocument + "  " + session.GetProperty("sLastErrorMsg")?.ToString()); // throw this to our web api http response object.
                             }
@@ -2610,7 +2652,7 @@ namespace Telsanex
 
                         reval = (int)customerBus.InvokeMethod("nWrite");
                         // if Extra Error Handling on, Check Last Error Message from sage business rule
-                        if (extraerrorhandling == "Y" && reval == 0 && sError.IndexOf("Options") == 0)
+                        if (extraerrorhandling == "Y" && reval == 0)
                         {
                             throw new Exception("Error writing CustomerDocument " + ARCustomerNo + "-" + ARDocument + "  " + session.GetProperty("sLastErrorMsg")?.ToString()); // throw this to our web api http response object.
                         }
@@ -2841,6 +2883,7 @@ namespace Telsanex
 
         public string[] GetRMADetailSchema()
         {
+            validateAuth();
             OdbcConnection conn = new OdbcConnection(Properties.Settings.Default.Sage100ConnectionString);
             DataTable schemaTable = new DataTable();
 
@@ -2951,6 +2994,7 @@ namespace Telsanex
 
         public Stream GetCustomerMemoSchema()
         {
+            validateAuth();
             var result = new JObject();
 
 
@@ -2970,6 +3014,7 @@ namespace Telsanex
 
         public Stream GetCustomerMemos(string filter)
         {
+            validateAuth();
             var result = new JObject();
 
             string whereclause = filter.Replace("$", "");
@@ -2994,6 +3039,8 @@ namespace Telsanex
 
         public Stream CreateCustomerMemo(Stream content)
         {
+            validateAuth();
+
             var result = new JObject();
             try
             {
@@ -3143,6 +3190,7 @@ namespace Telsanex
 
         public Stream GetItemMemoSchema()
         {
+            validateAuth();
             var result = new JObject();
 
 
@@ -3162,6 +3210,7 @@ namespace Telsanex
 
         public Stream GetItemMemos(string filter)
         {
+            validateAuth();
             var result = new JObject();
 
             string whereclause = filter.Replace("$", "");
@@ -3186,6 +3235,8 @@ namespace Telsanex
 
         public Stream CreateItemMemo(Stream content)
         {
+            validateAuth();
+
             var result = new JObject();
             try
             {
@@ -3328,6 +3379,8 @@ namespace Telsanex
 
         public Stream CreateRMA(Stream content)
         {
+            validateAuth();
+
             string extraerrorhandling = Properties.Settings.Default.ExtraErrorHandling;
 
             string reqString = new StreamReader(content).ReadToEnd();
@@ -3433,7 +3486,7 @@ namespace Telsanex
                                 {
                                     sError = session.GetProperty("sLastErrorMsg").ToString();
                                     RABus.GetProperty("sLastErrorMsg").ToString();
-                                    if (sError.IndexOf("Options") == 0)
+                                    if (sError.IndexOf("Options") == -1)
                                     {
                                         throw new Exception("Error adding line " + RMANo + "  " + session.GetProperty("sLastErrorMsg")?.ToString()); // throw this to our web api http response object.
                                     }
@@ -3448,7 +3501,7 @@ namespace Telsanex
                                     sError = session.GetProperty("sLastErrorMsg").ToString();
                                 }
                                 RABus.GetProperty("sLastErrorMsg").ToString();
-                                if (sError.IndexOf("Options") == 0)
+                                if (extraerrorhandling == "Y" && reval == 0 && sError.IndexOf("Options") == -1)
                                 {
                                     throw new Exception("Error adding line " + RMANo + "  " + session.GetProperty("sLastErrorMsg")?.ToString()); // throw this to our web api http response object.
                                 }
@@ -3461,7 +3514,7 @@ namespace Telsanex
                             foreach (DataColumn combo in dt.Columns)
                             {
                                 columnName = combo.ColumnName;
-                                if (columnName != "RMANo$" && columnName != "ARDivisionNo$" && columnName != "CustomerNo$")
+                                if (columnName != "RMANo$" && columnName != "ARDivisionNo$" && columnName != "CustomerNo$" && dt.Rows[i][columnName] != DBNull.Value)
                                 {
                                     cellValue = dt.Rows[i][columnName].ToString();
                                     if (Information.IsNumeric(cellValue) && !columnName.Contains("Date") && !columnName.Contains("No") && !columnName.Contains("Code"))
@@ -3475,7 +3528,7 @@ namespace Telsanex
                                             {
                                                 sError = session.GetProperty("sLastErrorMsg").ToString();
                                                 RABus.GetProperty("sLastErrorMsg").ToString();
-                                                if (sError.IndexOf("Options") == 0)
+                                                if (sError.IndexOf("Options") == -1)
                                                 {
                                                     throw new Exception("Error setting field " + RMANo + "  " + columnName + "  " + session.GetProperty("sLastErrorMsg")?.ToString() + " - " + RALines.GetProperty("sLastErrorMsg")?.ToString());
                                                 }
@@ -3490,7 +3543,7 @@ namespace Telsanex
                                             {
                                                 sError = session.GetProperty("sLastErrorMsg").ToString();
                                                 RABus.GetProperty("sLastErrorMsg").ToString();
-                                                if (sError.IndexOf("Options") == 0)
+                                                if (sError.IndexOf("Options") == -1)
                                                 {
                                                     throw new Exception("Error setting field " + RMANo + "  " + columnName + "  " + session.GetProperty("sLastErrorMsg")?.ToString() + " - " + RALines.GetProperty("sLastErrorMsg")?.ToString());
                                                 }
@@ -3509,7 +3562,7 @@ namespace Telsanex
                                             {
                                                 sError = session.GetProperty("sLastErrorMsg").ToString();
                                                 RABus.GetProperty("sLastErrorMsg").ToString();
-                                                if (sError.IndexOf("Options") == 0)
+                                                if (sError.IndexOf("Options") == -1)
                                                 {
                                                     throw new Exception("Error setting field " + RMANo + "  " + columnName + "  " + session.GetProperty("sLastErrorMsg")?.ToString() + " - " + RALines.GetProperty("sLastErrorMsg")?.ToString());
                                                 }
@@ -3523,7 +3576,7 @@ namespace Telsanex
                                             {
                                                 sError = session.GetProperty("sLastErrorMsg").ToString();
                                                 RABus.GetProperty("sLastErrorMsg").ToString();
-                                                if (sError.IndexOf("Options") == 0)
+                                                if (sError.IndexOf("Options") == -1)
                                                 {
                                                     throw new Exception("Error setting field " + RMANo + "  " + columnName + "  " + session.GetProperty("sLastErrorMsg")?.ToString() + " - " + RALines.GetProperty("sLastErrorMsg")?.ToString());
                                                 }
@@ -3536,7 +3589,7 @@ namespace Telsanex
 
                             reval = (int)RALines.InvokeMethod("nWrite");
                             // if Extra Error Handling on, Check Last Error Message from sage business rule
-                            if (extraerrorhandling == "Y" && reval == 0 && sError.IndexOf("Options") == 0)
+                            if (extraerrorhandling == "Y" && reval == 0)
                             {
                                 throw new Exception("Error writing line for RMA " + RMANo + "  " + session.GetProperty("sLastErrorMsg")?.ToString()); // throw this to our web api http response object.
                             }
@@ -3545,7 +3598,7 @@ namespace Telsanex
 
                         reval = (int)RABus.InvokeMethod("nWrite");
                         // if Extra Error Handling on, Check Last Error Message from sage business rule
-                        if (extraerrorhandling == "Y" && reval == 0 && sError.IndexOf("Options") == 0)
+                        if (extraerrorhandling == "Y" && reval == 0)
                         {
                             throw new Exception("Error writing RMA " + RMANo + "  " + session.GetProperty("sLastErrorMsg")?.ToString()); // throw this to our web api http response object.
                         }

@@ -127,5 +127,27 @@ namespace Telsanex.Tests
         {
             Assert.Equal(HttpStatusCode.Unauthorized, service.Send(HttpMethod.Get, "customer/all", token).StatusCode);
         }
+
+        // The read and create routes of catalog, orders, memos, ship-tos, quotes and RMAs check the token too.
+        [Theory]
+        [InlineData("catalogschema", null)]
+        [InlineData("catalog/all", null)]
+        [InlineData("order/all", null)]
+        [InlineData("orderdetail/all", null)]
+        [InlineData("customermemoschema", null)]
+        [InlineData("customermemo/all", null)]
+        [InlineData("itemmemoschema", null)]
+        [InlineData("itemmemo/all", null)]
+        [InlineData("RMAdetailschema", null)]
+        [InlineData("shipto", "{'ARDivisionNo$':'01','CustomerNo$':'ANON','ShipToCode$':'X'}")]
+        [InlineData("quote", "[{'CustomerNo$':'ANON','ItemCode$':'WIDGET','QuantityOrdered':1}]")]
+        [InlineData("rma", "[{'CustomerNo$':'ANON','ItemCode$':'WIDGET','QuantityReturned':1}]")]
+        [InlineData("customermemo", "{'ARDivisionNo$':'01','CustomerNo$':'ANON','MemoCode$':'X'}")]
+        [InlineData("itemmemo", "{'ItemCode$':'WIDGET','MemoCode$':'ANON'}")]
+        public void RouteWithoutTokenAnswers401(string route, string json)
+        {
+            var method = json == null ? HttpMethod.Get : HttpMethod.Post;
+            Assert.Equal(HttpStatusCode.Unauthorized, service.Send(method, route, null, json?.Replace('\'', '"')).StatusCode);
+        }
     }
 }
