@@ -87,16 +87,11 @@ namespace Telsanex {
 
 		[OperationContract(Name = "CustomerDocumentContactsschema")]
 		[WebGet(UriTemplate = "CustomerDocumentContactsschema", ResponseFormat = WebMessageFormat.Json)]
-		Stream GetCustomerContactDocumentsSchema();
+		Stream GetCustomerDocumentContactsSchema();
 
-		/// <summary>
-		/// The method names GetCustomerContactDocuments and GetCustomerContactDocumentsSchema
-		/// invert the words of the route "CustomerDocumentContacts"; clients see only the route and
-		/// the operation Name.
-		/// </summary>
 		[OperationContract(Name = "CustomerDocumentContacts")]
         [WebGet(UriTemplate = "CustomerDocumentContacts/{filter}", ResponseFormat = WebMessageFormat.Json)]
-        Stream GetCustomerContactDocuments(string filter);
+        Stream GetCustomerDocumentContacts(string filter);
 
         [OperationContract]
 		[WebInvoke(Method = "POST",

@@ -2292,7 +2292,7 @@ namespace Telsanex
             }
         }
 
-        public Stream GetCustomerContactDocumentsSchema()
+        public Stream GetCustomerDocumentContactsSchema()
         {
             validateAuth();
             var result = new JObject();
@@ -2359,7 +2359,7 @@ namespace Telsanex
         }
 
 
-        public Stream GetCustomerContactDocuments(string filter)
+        public Stream GetCustomerDocumentContacts(string filter)
         {
             validateAuth();
             var result = new JObject();
@@ -2680,7 +2680,7 @@ namespace Telsanex
             }
         }
 
-        public Stream CreateCustomerContactDocuments_bad(Stream content)
+        public Stream CreateCustomerDocumentContacts_bad(Stream content)
         {
             var result = new JObject();
 
