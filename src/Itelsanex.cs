@@ -35,8 +35,8 @@ namespace Telsanex {
 		Stream GetCustomerSchema();
 
 		/// <summary>
-		/// The OperationContract Name "customer" matches the Name-less CreateCustomer operation,
-		/// which WCF names after its method, so the two do not clash; the WebGet and WebInvoke
+		/// The OperationContract Name "customer" differs from that of the Name-less CreateCustomer
+		/// operation, which WCF names after its method, so the two do not clash; the WebGet and WebInvoke
 		/// templates differ by verb and by the "{filter}" segment.
 		/// </summary>
 		[OperationContract(Name = "customer")]
