@@ -203,11 +203,11 @@ namespace Telsanex
 
                             reval = (int)customer.InvokeMethod("nSetKey");
 
-                            foreach (DataColumn combo in dt.Columns)
+                            foreach (DataColumn column in dt.Columns)
                             {
-                                if (combo.ColumnName != "ARDivisionNo$" && combo.ColumnName != "CustomerNo$")
+                                if (column.ColumnName != "ARDivisionNo$" && column.ColumnName != "CustomerNo$")
                                 {
-                                    columnName = combo.ColumnName;
+                                    columnName = column.ColumnName;
                                     cellValue = dt.Rows[l][columnName].ToString();
 
                                     if (columnName == "CountryCode$")
@@ -486,11 +486,11 @@ namespace Telsanex
 
                             reval = (int)contact.InvokeMethod("nSetKey");
 
-                            foreach (DataColumn combo in dt.Columns)
+                            foreach (DataColumn column in dt.Columns)
                             {
-                                if (combo.ColumnName != "ARDivisionNo$" && combo.ColumnName != "CustomerNo$" && combo.ColumnName != "ContactCode$")
+                                if (column.ColumnName != "ARDivisionNo$" && column.ColumnName != "CustomerNo$" && column.ColumnName != "ContactCode$")
                                 {
-                                    columnName = combo.ColumnName;
+                                    columnName = column.ColumnName;
                                     cellValue = dt.Rows[l][columnName].ToString();
 
 
@@ -1214,7 +1214,7 @@ namespace Telsanex
                 int reval = 0;
                 // Sage 100 Proc Implementation
 
-                string[] AllOrderFields = GetSODetaileSchema();
+                string[] AllLineFields = GetSODetailSchema();
 
 
                 string PVXPath = Properties.Settings.Default.PVXPath;
@@ -1433,16 +1433,16 @@ namespace Telsanex
 
                             // Columns loop to grab all the columns in the arrays of Each object and set the Sage values.
                             // This is passing columns only found for the parent Sage table linking
-                            foreach (DataColumn combo in dt.Columns)
+                            foreach (DataColumn column in dt.Columns)
                             {
-                                columnName = combo.ColumnName;
+                                columnName = column.ColumnName;
                                 if ( columnName != "SalesOrderNo$" && columnName != "ARDivisionNo$" && columnName != "CustomerNo$" && columnName != "CustomerPONo$" && columnName != "OrderType$" && columnName != "TaxSchedule$" && dt.Rows[i][columnName] != DBNull.Value)
                                 {
                                     cellValue = dt.Rows[i][columnName].ToString();
                                     if (Information.IsNumeric(cellValue) && !columnName.Contains("Date") && !columnName.Contains("No") && !columnName.Contains("Code") && !columnName.StartsWith("UDF"))
                                     {
                                         decimal.TryParse(cellValue, out dValue); // Explicitly convert the string to a decimal
-                                        if (Array.Exists(AllOrderFields, element => element == columnName)) // Handle setting a field on the quote line detail
+                                        if (Array.Exists(AllLineFields, element => element == columnName)) // Handle setting a field on the quote line detail
                                         {
                                             reval = (int)soLines.InvokeMethod("nSetValue", columnName, dValue);
 
@@ -1497,7 +1497,7 @@ namespace Telsanex
                                     else
                                     {
                                         // cellValue not numeric
-                                        if (Array.Exists(AllOrderFields, element => element == columnName))
+                                        if (Array.Exists(AllLineFields, element => element == columnName))
                                         {
                                             reval = (int)soLines.InvokeMethod("nSetValue", columnName, cellValue);
                                             // if Extra Error Handling on, Check Last Error Message from sage business rule
@@ -1713,7 +1713,7 @@ namespace Telsanex
             }
         }
 
-        public string[] GetSODetaileSchema()
+        public string[] GetSODetailSchema()
         {
             OdbcConnection conn = new OdbcConnection(Properties.Settings.Default.Sage100ConnectionString);
             DataTable schemaTable = new DataTable();
@@ -1939,8 +1939,8 @@ namespace Telsanex
                         session.InvokeMethod("nSetDate", "S/O", DateTime.Today.ToString());
                         session.InvokeMethod("nSetModule", "S/O");
 
-                        int nTask_custUI = (int)session.InvokeMethod("nLookupTask", "SO_ShipToAddress_ui");
-                        session.InvokeMethod("nSetProgram", nTask_custUI);
+                        int nTask_shipToUI = (int)session.InvokeMethod("nLookupTask", "SO_ShipToAddress_ui");
+                        session.InvokeMethod("nSetProgram", nTask_shipToUI);
 
                         for (int l = 0; l < dt.Rows.Count; l++)
                         {
@@ -1956,11 +1956,11 @@ namespace Telsanex
                             reval = (int)shipTo.InvokeMethod("nSetKeyValue", "ShipToCode$", ShipTo);
 
                             reval = (int)shipTo.InvokeMethod("nSetKey");
-                            foreach (DataColumn combo in dt.Columns)
+                            foreach (DataColumn column in dt.Columns)
                             {
-                                if (combo.ColumnName != "ARDivisionNo$" && combo.ColumnName != "CustomerNo$" && combo.ColumnName != "ShipToCode$")
+                                if (column.ColumnName != "ARDivisionNo$" && column.ColumnName != "CustomerNo$" && column.ColumnName != "ShipToCode$")
                                 {
-                                    columnName = combo.ColumnName;
+                                    columnName = column.ColumnName;
                                     cellValue = dt.Rows[l][columnName].ToString();
 
                                     if (columnName == "ShipToCountryCode$")
@@ -2200,11 +2200,11 @@ namespace Telsanex
 
                             reval = (int)customerdoc.InvokeMethod("nSetKey");
 
-                            foreach (DataColumn combo in dt.Columns)
+                            foreach (DataColumn column in dt.Columns)
                             {
-                                if (combo.ColumnName != "ARDivisionNo$" && combo.ColumnName != "CustomerNo$" && combo.ColumnName != "Document$")
+                                if (column.ColumnName != "ARDivisionNo$" && column.ColumnName != "CustomerNo$" && column.ColumnName != "Document$")
                                 {
-                                    columnName = combo.ColumnName;
+                                    columnName = column.ColumnName;
                                     cellValue = dt.Rows[l][columnName].ToString();
 
                                     if (Information.IsNumeric(cellValue) && !columnName.Contains("Date") && !columnName.Contains("No") && !columnName.Contains("Code"))
@@ -2413,7 +2413,7 @@ namespace Telsanex
                 int reval = 0;
                 // Sage 100 Proc Implementation
 
-                string[] AllOrderFields = GetARCustDocContactSchema();
+                string[] AllLineFields = GetARCustDocContactSchema();
 
                 string PVXPath = Properties.Settings.Default.PVXPath;
 
@@ -2524,16 +2524,16 @@ namespace Telsanex
 
 
 
-                            foreach (DataColumn combo in dt.Columns)
+                            foreach (DataColumn column in dt.Columns)
                             {
-                                columnName = combo.ColumnName;
+                                columnName = column.ColumnName;
                                 if (columnName != "Document$" && columnName != "ARDivisionNo$" && columnName != "CustomerNo$" && dt.Rows[i][columnName] != DBNull.Value)
                                 {
                                     cellValue = dt.Rows[i][columnName].ToString();
                                     if (Information.IsNumeric(cellValue) && !columnName.Contains("Date") && !columnName.Contains("No") && !columnName.Contains("Code"))
                                     {
                                         decimal.TryParse(cellValue, out dValue); // Explicitly convert the string to a decimal
-                                        if (Array.Exists(AllOrderFields, element => element == columnName)) // Handle setting a field on the line detail
+                                        if (Array.Exists(AllLineFields, element => element == columnName)) // Handle setting a field on the line detail
                                         {
                                             reval = (int)customerLines.InvokeMethod("nSetValue", columnName, dValue);
 
@@ -2588,7 +2588,7 @@ namespace Telsanex
                                     else
                                     {
 
-                                        if (Array.Exists(AllOrderFields, element => element == columnName))
+                                        if (Array.Exists(AllLineFields, element => element == columnName))
                                         {
                                             reval = (int)customerLines.InvokeMethod("nSetValue", columnName, cellValue);
                                             // if Extra Error Handling on, Check Last Error Message from sage business rule
@@ -2763,11 +2763,11 @@ namespace Telsanex
                                 sBusError = customerdoccontact.GetProperty("sLastErrorMsg").ToString();
                             }
 
-                            foreach (DataColumn combo in dt.Columns)
+                            foreach (DataColumn column in dt.Columns)
                             {
-                                if (combo.ColumnName != "ARDivisionNo$" && combo.ColumnName != "CustomerNo$" && combo.ColumnName != "Document$")
+                                if (column.ColumnName != "ARDivisionNo$" && column.ColumnName != "CustomerNo$" && column.ColumnName != "Document$")
                                 {
-                                    columnName = combo.ColumnName;
+                                    columnName = column.ColumnName;
                                     cellValue = dt.Rows[l][columnName].ToString();
 
                                     if (Information.IsNumeric(cellValue) && !columnName.Contains("Date") && !columnName.Contains("No") && !columnName.Contains("Code"))
@@ -3106,9 +3106,9 @@ namespace Telsanex
 
                             reval = (int)MemoBus.InvokeMethod("nSetKey");
 
-                            foreach (DataColumn combo in dt.Columns)
+                            foreach (DataColumn column in dt.Columns)
                             {
-                                columnName = combo.ColumnName;
+                                columnName = column.ColumnName;
                                 if (columnName != "ARDivisionNo$" && columnName != "CustomerNo$" && columnName != "MemoCode$" && columnName != "SeqNo$")
                                 {
                                     cellValue = dt.Rows[l][columnName].ToString();
@@ -3296,9 +3296,9 @@ namespace Telsanex
 
                             reval = (int)ItemMemoBus.InvokeMethod("nSetKey");
 
-                            foreach (DataColumn combo in dt.Columns)
+                            foreach (DataColumn column in dt.Columns)
                             {
-                                columnName = combo.ColumnName;
+                                columnName = column.ColumnName;
                                 if (columnName != "ItemCode$" && columnName != "MemoCode$" && columnName != "SeqNo$")
                                 {
                                     cellValue = dt.Rows[l][columnName].ToString();
@@ -3404,7 +3404,7 @@ namespace Telsanex
 
                 // Sage 100 Proc Implementation
 
-                string[] AllOrderFields = GetRMADetailSchema();
+                string[] AllLineFields = GetRMADetailSchema();
 
                 string PVXPath = Properties.Settings.Default.PVXPath;
 
@@ -3511,16 +3511,16 @@ namespace Telsanex
 
                             // Columns loop to grab all the columns in the arrays of Each object and set the Sage values.
                             // This is passing columns only found for the parent Sage table linking
-                            foreach (DataColumn combo in dt.Columns)
+                            foreach (DataColumn column in dt.Columns)
                             {
-                                columnName = combo.ColumnName;
+                                columnName = column.ColumnName;
                                 if (columnName != "RMANo$" && columnName != "ARDivisionNo$" && columnName != "CustomerNo$" && dt.Rows[i][columnName] != DBNull.Value)
                                 {
                                     cellValue = dt.Rows[i][columnName].ToString();
                                     if (Information.IsNumeric(cellValue) && !columnName.Contains("Date") && !columnName.Contains("No") && !columnName.Contains("Code"))
                                     {
                                         decimal.TryParse(cellValue, out dValue); // Explicitly convert the string to a decimal
-                                        if (Array.Exists(AllOrderFields, element => element == columnName)) // Handle setting a field on the RMA line detail
+                                        if (Array.Exists(AllLineFields, element => element == columnName)) // Handle setting a field on the RMA line detail
                                         {
                                             reval = (int)RALines.InvokeMethod("nSetValue", columnName, dValue);
                                             // if Extra Error Handling on, Check Last Error Message from sage business rule
@@ -3554,7 +3554,7 @@ namespace Telsanex
                                     else
                                     {
                                         // cellValue not numeric
-                                        if (Array.Exists(AllOrderFields, element => element == columnName))
+                                        if (Array.Exists(AllLineFields, element => element == columnName))
                                         {
                                             reval = (int)RALines.InvokeMethod("nSetValue", columnName, cellValue);
                                             // if Extra Error Handling on, Check Last Error Message from sage business rule
