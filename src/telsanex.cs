@@ -163,7 +163,6 @@ namespace Telsanex
 
 
                 int reval = 0;
-                int i = 0;
                 string sError = "";
                 string sBusError = "";
                 string SageCountry = "";
@@ -420,8 +419,7 @@ namespace Telsanex
             {
                 result["success"] = true;
             }
-            var i = 0;
-            result["total"] = i;
+            result["total"] = 0;
 
             return new MemoryStream(Encoding.UTF8.GetBytes(result.ToString())); ;
         }
@@ -450,7 +448,6 @@ namespace Telsanex
 
 
                 int reval = 0;
-                decimal dValue;
 
                 // Sage 100 Proc Implementation
 
@@ -808,8 +805,7 @@ namespace Telsanex
             {
                 result["success"] = true;
             }
-            int i = 0;
-            result["total"] = i;
+            result["total"] = 0;
 
             return new MemoryStream(Encoding.UTF8.GetBytes(result.ToString())); ;
         }
@@ -903,8 +899,6 @@ namespace Telsanex
         {
             validateAuth();
             var result = new JObject();
-            var regex = new Regex("");
-            int count = 0;
             string whereclause = filter.Replace("$", "");
             string sql = "SELECT * FROM AR_InvoiceHistoryDetail, AR_InvoiceHistoryHeader ";
             sql += "WHERE AR_InvoiceHistoryDetail.InvoiceNo = AR_InvoiceHistoryHeader.InvoiceNo AND ";
@@ -926,8 +920,8 @@ namespace Telsanex
                 result["success"] = true;
             }
 
-            regex = new Regex("DetailSeqNo");
-            count = regex.Matches(data).Count;
+            var regex = new Regex("DetailSeqNo");
+            int count = regex.Matches(data).Count;
 
             result["total"] = count;
 
@@ -1033,8 +1027,6 @@ namespace Telsanex
         {
             validateAuth();
             var result = new JObject();
-            var regex = new Regex("");
-            int count = 0;
 
             string whereclause = filter.Replace("$", "");
             string sql = "SELECT * FROM SO_SalesOrderDetail, SO_SalesOrderHeader ";
@@ -1056,8 +1048,8 @@ namespace Telsanex
                 result["success"] = true;
             }
 
-            regex = new Regex("LineSeqNo");
-            count = regex.Matches(data).Count;
+            var regex = new Regex("LineSeqNo");
+            int count = regex.Matches(data).Count;
 
             result["total"] = count;
 
@@ -1118,8 +1110,6 @@ namespace Telsanex
         {
             validateAuth();
             var result = new JObject();
-            var regex = new Regex("");
-            int count = 0;
 
             string whereclause = filter.Replace("$", "");
             string sql = "SELECT * FROM SO_SalesOrderDetail, SO_SalesOrderHeader ";
@@ -1140,8 +1130,8 @@ namespace Telsanex
                 result["success"] = true;
             }
 
-            regex = new Regex("LineSeqNo");
-            count = regex.Matches(data).Count;
+            var regex = new Regex("LineSeqNo");
+            int count = regex.Matches(data).Count;
 
             result["total"] = count;
 
@@ -1154,8 +1144,6 @@ namespace Telsanex
             validateAuth();
 
             var result = new JObject();
-            var regex = new Regex("");
-            int count = 0;
 
             string whereclause = filter.Replace("$", "");
             string sql = "SELECT * FROM SO_SalesOrderHistoryDetail";
@@ -1175,8 +1163,8 @@ namespace Telsanex
                 result["success"] = true;
             }
 
-            regex = new Regex("LineSeqNo");
-            count = regex.Matches(data).Count;
+            var regex = new Regex("LineSeqNo");
+            int count = regex.Matches(data).Count;
 
             result["total"] = count;
 
@@ -1249,9 +1237,7 @@ namespace Telsanex
                                 }
                                 if (SalesOrderNo == "") // get the next quote number from sage
                                 {
-                                    SalesOrderNo = string.Empty;
-                                    object[] parmsByRef = null;
-                                    parmsByRef = new object[] { "NextSalesOrder$" };
+                                    object[] parmsByRef = new object[] { "NextSalesOrder$" };
                                     reval = (int)soBus.InvokeMethodByRef("nGetNextSalesOrderNo", parmsByRef);
                                     if (reval == 1)
                                     {
@@ -1380,16 +1366,12 @@ namespace Telsanex
                                 if (extraerrorhandling == "Y" && reval == 0)
                                 {
                                     sError = session.GetProperty("sLastErrorMsg").ToString();
-                                    sError.IndexOf("Options");
-                                    sError.IndexOf("Module");
                                     if (sError.IndexOf("Options") != -1 || sError.IndexOf("Module") != -1)
                                     {
                                         sError = "";
                                     }
 
                                     sBusError = soBus.GetProperty("sLastErrorMsg").ToString();
-                                    sBusError.IndexOf("Options");
-                                    sBusError.IndexOf("Module");
                                     if (sBusError.IndexOf("Options") != -1 || sBusError.IndexOf("Module") != -1 || sBusError.IndexOf("is not numeric") != -1)
                                     {
                                         sBusError = "";
@@ -1626,13 +1608,10 @@ namespace Telsanex
         }
 
 
-        public JArray GetSageSchema(string  Tablename)
+        public JArray GetSageSchema(string tableName)
         {
             OdbcConnection conn = new OdbcConnection(Properties.Settings.Default.Sage100ConnectionString);
             DataTable schemaTable = new DataTable();
-            string tableName = Tablename;
-
-            OdbcCommand cmd = new OdbcCommand();
 
             try
             {
@@ -1698,7 +1677,6 @@ namespace Telsanex
 
                 var jsonString = JsonConvert.SerializeObject(schemaTable, new JsonSerializerSettings() { Formatting = Formatting.None, NullValueHandling = NullValueHandling.Ignore });
 
-                int i1 = schemaTable.Rows.Count;
                 return JArray.Parse(jsonString);
 
             }
@@ -1717,9 +1695,6 @@ namespace Telsanex
         {
             OdbcConnection conn = new OdbcConnection(Properties.Settings.Default.Sage100ConnectionString);
             DataTable schemaTable = new DataTable();
-
-
-            OdbcCommand cmd = new OdbcCommand();
 
 
             List<string> tmp = new List<string>();
@@ -1746,10 +1721,8 @@ namespace Telsanex
                 return tmp.ToArray();
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                var error = new { error = "Error ", errormsg = ex.Message };
-                string jsonString = JsonConvert.SerializeObject(new[] { error });
                 return tmp.ToArray();
             }
             finally
@@ -1763,14 +1736,13 @@ namespace Telsanex
             File.AppendAllText(Properties.Settings.Default.ErrorFile, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + text + "\r\n");
         }
 
-        public JArray GetSageData(string Tablename, string filter)
+        public JArray GetSageData(string tableName, string filter)
         {
             OdbcConnection conn = new OdbcConnection(Properties.Settings.Default.Sage100ConnectionString);
             DataTable dataTable = new DataTable();
-            string tablename = Tablename;
 
             OdbcCommand cmd = new OdbcCommand();
-            string sql = "SELECT * FROM " + tablename;
+            string sql = "SELECT * FROM " + tableName;
             if (filter != "all")
             {
                 sql = sql + " WHERE " + filter;
@@ -1792,7 +1764,6 @@ namespace Telsanex
                 // Serialize the DataTable to a JSON string
                 string jsonString = JsonConvert.SerializeObject(dataTable, new JsonSerializerSettings() { Formatting = Formatting.None, NullValueHandling = NullValueHandling.Ignore });
                 Log("JSON: " + jsonString);
-                int i1 = dataTable.Rows.Count;
                 return JArray.Parse(jsonString);
             }
             catch (Exception ex)
@@ -1826,7 +1797,6 @@ namespace Telsanex
 
                 // Serialize the DataTable to a JSON string
                 string jsonString = JsonConvert.SerializeObject(dataTable, new JsonSerializerSettings() { Formatting = Formatting.None, NullValueHandling = NullValueHandling.Ignore });
-                int i1 = dataTable.Rows.Count;
                 return JArray.Parse(jsonString);
             }
             catch (Exception ex)
@@ -1913,15 +1883,12 @@ namespace Telsanex
 
 
                 int reval = 0;
-                int i = 0;
                 string sError = "";
                 string sBusError = "";
                 string SageCountry = "";
                 string SageState = "";
                 string SageCity = "";
                 string SageZip = "";
-
-                decimal dValue;
 
 
                 // Sage 100 Proc Implementation
@@ -2159,10 +2126,8 @@ namespace Telsanex
 
 
                 int reval = 0;
-                int i = 0;
                 string sError = "";
                 string sBusError = "";
-                decimal dValue;
 
 
                 // Sage 100 Proc Implementation
@@ -2319,9 +2284,6 @@ namespace Telsanex
             DataTable schemaTable = new DataTable();
 
 
-            OdbcCommand cmd = new OdbcCommand();
-
-
             List<string> tmp = new List<string>();
 
             try
@@ -2346,10 +2308,8 @@ namespace Telsanex
                 return tmp.ToArray();
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                var error = new { error = "Error ", errormsg = ex.Message };
-                string jsonString = JsonConvert.SerializeObject(new[] { error });
                 return tmp.ToArray();
             }
             finally
@@ -2888,9 +2848,6 @@ namespace Telsanex
             DataTable schemaTable = new DataTable();
 
 
-            OdbcCommand cmd = new OdbcCommand();
-
-
             List<string> tmp = new List<string>();
 
             try
@@ -2915,10 +2872,8 @@ namespace Telsanex
                 return tmp.ToArray();
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                var error = new { error = "Error ", errormsg = ex.Message };
-                string jsonString = JsonConvert.SerializeObject(new[] { error });
                 return tmp.ToArray();
             }
             finally
@@ -2959,8 +2914,6 @@ namespace Telsanex
         {
             validateAuth();
             var result = new JObject();
-            var regex = new Regex("");
-            int count = 0;
 
             string whereclause = filter.Replace("$", "");
             string sql = "SELECT * FROM RA_ReturnDetail, RA_ReturnHeader ";
@@ -2981,8 +2934,8 @@ namespace Telsanex
                 result["success"] = true;
             }
 
-            regex = new Regex("LineSeqNo");
-            count = regex.Matches(data).Count;
+            var regex = new Regex("LineSeqNo");
+            int count = regex.Matches(data).Count;
 
             result["total"] = count;
 
@@ -3439,9 +3392,7 @@ namespace Telsanex
                                 }
                                 if (RMANo == "") // get the next RMA number from sage
                                 {
-                                    RMANo = string.Empty;
-                                    object[] parmsByRef = null;
-                                    parmsByRef = new object[] { "NextRMANo$" };
+                                    object[] parmsByRef = new object[] { "NextRMANo$" };
                                     reval = (int)RABus.InvokeMethodByRef("nGetNextRMANo", parmsByRef);
                                     if (reval == 1)
                                     {
