@@ -58,7 +58,7 @@ namespace Telsanex
                 string password = (string)jObject.SelectToken("password");
                 if (!string.IsNullOrEmpty(userName) && !string.IsNullOrEmpty(password))
                 {
-                    ok = userName.ToString() == Properties.Settings.Default.ServiceUser && password.ToString() == Properties.Settings.Default.ServicePass;
+                    ok = userName == Properties.Settings.Default.ServiceUser && password == Properties.Settings.Default.ServicePass;
                 }
                 if (ok)
                 {
@@ -155,7 +155,7 @@ namespace Telsanex
                 cleanJSON = cleanJSON.Replace("\r\n", "");
                 cleanJSON = "[" + cleanJSON + "]";
 
-                var dt = (DataTable)JsonConvert.DeserializeObject(cleanJSON, (typeof(DataTable)));
+                var dt = JsonConvert.DeserializeObject<DataTable>(cleanJSON);
                 string ARCustomerNo = "";
                 string ARDivisionNo = "";
                 string columnName = "";
@@ -439,7 +439,7 @@ namespace Telsanex
             try
             {
 
-                var dt = (DataTable)JsonConvert.DeserializeObject(cleanJSON, (typeof(DataTable)));
+                var dt = JsonConvert.DeserializeObject<DataTable>(cleanJSON);
                 string ARCustomerNo = "";
                 string ARDivisionNo = "";
                 string ARContact = "";
@@ -1185,7 +1185,7 @@ namespace Telsanex
 
             try
             {
-                var dt = (DataTable)JsonConvert.DeserializeObject(cleanJSON, (typeof(DataTable)));
+                var dt = JsonConvert.DeserializeObject<DataTable>(cleanJSON);
                 string SalesOrderNo = "";
                 string ARDivisionNo = "";
                 string ARCustomerNo = "";
@@ -1874,7 +1874,7 @@ namespace Telsanex
                 cleanJSON = cleanJSON.Replace("\r\n", "");
                 cleanJSON = "[" + cleanJSON + "]";
 
-                var dt = (DataTable)JsonConvert.DeserializeObject(cleanJSON, (typeof(DataTable)));
+                var dt = JsonConvert.DeserializeObject<DataTable>(cleanJSON);
                 string ARCustomerNo = "";
                 string ARDivisionNo = "";
                 string ShipTo = "";
@@ -2117,7 +2117,7 @@ namespace Telsanex
                 cleanJSON = cleanJSON.Replace("\r\n", "");
                 cleanJSON = "[" + cleanJSON + "]";
 
-                var dt = (DataTable)JsonConvert.DeserializeObject(cleanJSON, (typeof(DataTable)));
+                var dt = JsonConvert.DeserializeObject<DataTable>(cleanJSON);
                 string ARCustomerNo = "";
                 string ARDivisionNo = "";
                 string ARDocument = "";
@@ -2359,7 +2359,7 @@ namespace Telsanex
             try
             {
 
-                var dt = (DataTable)JsonConvert.DeserializeObject(cleanJSON, (typeof(DataTable)));
+                var dt = JsonConvert.DeserializeObject<DataTable>(cleanJSON);
                 string ARDivisionNo = "";
                 string ARCustomerNo = "";
                 string ARDocument = "";
@@ -2658,7 +2658,7 @@ namespace Telsanex
                 cleanJSON = "[" + cleanJSON + "]";
 
 
-                var dt = (DataTable)JsonConvert.DeserializeObject(cleanJSON, (typeof(DataTable)));
+                var dt = JsonConvert.DeserializeObject<DataTable>(cleanJSON);
                 string ARCustomerNo = "";
                 string ARDivisionNo = "";
                 string ARDocument = "";
@@ -3005,7 +3005,7 @@ namespace Telsanex
                 cleanJSON = cleanJSON.Replace("\r\n", "");
                 cleanJSON = "[" + cleanJSON + "]";
 
-                var dt = (DataTable)JsonConvert.DeserializeObject(cleanJSON, (typeof(DataTable)));
+                var dt = JsonConvert.DeserializeObject<DataTable>(cleanJSON);
                 string ARCustomerNo = "";
                 string ARDivisionNo = "";
                 string columnName = "";
@@ -3200,7 +3200,7 @@ namespace Telsanex
                 cleanJSON = cleanJSON.Replace("\r\n", "");
                 cleanJSON = "[" + cleanJSON + "]";
 
-                var dt = (DataTable)JsonConvert.DeserializeObject(cleanJSON, (typeof(DataTable)));
+                var dt = JsonConvert.DeserializeObject<DataTable>(cleanJSON);
                 string ItemCode = "";
                 string columnName = "";
                 string cellValue = "";
@@ -3343,7 +3343,7 @@ namespace Telsanex
             var result = new JObject();
             try
             {
-                var dt = (DataTable)JsonConvert.DeserializeObject(cleanJSON, (typeof(DataTable)));
+                var dt = JsonConvert.DeserializeObject<DataTable>(cleanJSON);
                 string RMANo = "";
                 string ARDivisionNo = "";
                 string ARCustomerNo = "";
