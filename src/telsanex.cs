@@ -3436,7 +3436,6 @@ namespace Telsanex
                                 if (extraerrorhandling == "Y" && reval == 0)
                                 {
                                     sError = session.GetProperty("sLastErrorMsg").ToString();
-                                    RABus.GetProperty("sLastErrorMsg").ToString();
                                     if (sError.IndexOf("Options") == -1)
                                     {
                                         throw new Exception("Error adding line " + RMANo + "  " + session.GetProperty("sLastErrorMsg")?.ToString()); // throw this to our web api http response object.
@@ -3451,7 +3450,6 @@ namespace Telsanex
                                 {
                                     sError = session.GetProperty("sLastErrorMsg").ToString();
                                 }
-                                RABus.GetProperty("sLastErrorMsg").ToString();
                                 if (extraerrorhandling == "Y" && reval == 0 && sError.IndexOf("Options") == -1)
                                 {
                                     throw new Exception("Error adding line " + RMANo + "  " + session.GetProperty("sLastErrorMsg")?.ToString()); // throw this to our web api http response object.
@@ -3478,7 +3476,6 @@ namespace Telsanex
                                             if (extraerrorhandling == "Y" && reval == 0)
                                             {
                                                 sError = session.GetProperty("sLastErrorMsg").ToString();
-                                                RABus.GetProperty("sLastErrorMsg").ToString();
                                                 if (sError.IndexOf("Options") == -1)
                                                 {
                                                     throw new Exception("Error setting field " + RMANo + "  " + columnName + "  " + session.GetProperty("sLastErrorMsg")?.ToString() + " - " + RALines.GetProperty("sLastErrorMsg")?.ToString());
@@ -3493,7 +3490,6 @@ namespace Telsanex
                                             if (extraerrorhandling == "Y" && reval == 0)
                                             {
                                                 sError = session.GetProperty("sLastErrorMsg").ToString();
-                                                RABus.GetProperty("sLastErrorMsg").ToString();
                                                 if (sError.IndexOf("Options") == -1)
                                                 {
                                                     throw new Exception("Error setting field " + RMANo + "  " + columnName + "  " + session.GetProperty("sLastErrorMsg")?.ToString() + " - " + RALines.GetProperty("sLastErrorMsg")?.ToString());
@@ -3512,7 +3508,6 @@ namespace Telsanex
                                             if (extraerrorhandling == "Y" && reval == 0)
                                             {
                                                 sError = session.GetProperty("sLastErrorMsg").ToString();
-                                                RABus.GetProperty("sLastErrorMsg").ToString();
                                                 if (sError.IndexOf("Options") == -1)
                                                 {
                                                     throw new Exception("Error setting field " + RMANo + "  " + columnName + "  " + session.GetProperty("sLastErrorMsg")?.ToString() + " - " + RALines.GetProperty("sLastErrorMsg")?.ToString());
@@ -3526,7 +3521,6 @@ namespace Telsanex
                                             if (extraerrorhandling == "Y" && reval == 0)
                                             {
                                                 sError = session.GetProperty("sLastErrorMsg").ToString();
-                                                RABus.GetProperty("sLastErrorMsg").ToString();
                                                 if (sError.IndexOf("Options") == -1)
                                                 {
                                                     throw new Exception("Error setting field " + RMANo + "  " + columnName + "  " + session.GetProperty("sLastErrorMsg")?.ToString() + " - " + RALines.GetProperty("sLastErrorMsg")?.ToString());
